@@ -55,7 +55,7 @@ public sealed class Mux(Stream stream) : IAsyncDisposable
                 if (OnFrame is { } f) await f((Channel)head[0], head[1], payload);
             }
         }
-        catch (Exception e) when (e is IOException or EndOfStreamException or ObjectDisposedException or InvalidDataException) { }
+        catch { }   // a closed, broken or garbled stream ends the session alike
     }
 
     public async ValueTask DisposeAsync()
