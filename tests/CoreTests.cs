@@ -55,10 +55,11 @@ public class CoreTests
         var f = r.Add(chunks[1])!;
         Assert.Equal(big, f.Data.ToArray());
         Assert.Equal((true, 5, 640, 480), (f.KeyFrame, f.FrameId, f.Width, f.Height));
-        var newer = VideoReassembler.Split(new byte[10], 7, false, 1, 1).Single();
-        var older = VideoReassembler.Split(new byte[10], 6, false, 1, 1).Single();
-        Assert.NotNull(r.Add(newer));
-        Assert.Null(r.Add(older));
+        Assert.Null(r.Add(chunks[1]));
+        var next = VideoReassembler.Split(new byte[100_000], 6, false, 1, 1).ToList();
+        Assert.Null(r.Add(next[0]));
+        Assert.Equal(7, r.Add(VideoReassembler.Split(new byte[10], 7, false, 1, 1).Single())!.FrameId);
+        Assert.Null(r.Add(next[1]));
     }
 
     [Fact]

@@ -83,12 +83,18 @@ public sealed class TechnicianClient(string serverUrl, StorageScope storage) : I
         if (_token is not null) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);
         req.Headers.AcceptLanguage.ParseAdd(Language);
         using var r = await _http.SendAsync(req);
+        return await ReadAsync(r, Language);
+    }
+
+    /// <summary>A reply's JSON; a refusal throws with the server's text.</summary>
+    internal static async Task<JsonElement?> ReadAsync(HttpResponseMessage r, string language)
+    {
         var text = await r.Content.ReadAsStringAsync();
         JsonElement? json = null;
         try { if (text.Length > 0) json = JsonDocument.Parse(text).RootElement; } catch (JsonException) { }
         if (!r.IsSuccessStatusCode)
             throw new InvalidOperationException(json is { ValueKind: JsonValueKind.Object } e && e.TryGetProperty("error", out var m)
-                ? m.GetString() : T("Serveri u përgjigj me gabim ", "The server answered with error ") + (int)r.StatusCode);
+                ? m.GetString() : (language == "en" ? "The server answered with error " : "Serveri u përgjigj me gabim ") + (int)r.StatusCode);
         return json;
     }
 

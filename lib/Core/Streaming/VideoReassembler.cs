@@ -46,8 +46,7 @@ public sealed class VideoReassembler
         _parts[index] = chunk[Head..].ToArray();
         if (++_have < _count) return null;
         var data = _parts.SelectMany(p => p).ToArray();
-        _parts = [];
-        _frameId++;   // the finished frame's late duplicates count as stale
+        (_parts, _count) = ([], 0);   // a late duplicate of the finished frame fits no count
         return new CompleteFrame(data, chunk[12] == 1, id,
             BinaryPrimitives.ReadUInt16LittleEndian(chunk[8..]), BinaryPrimitives.ReadUInt16LittleEndian(chunk[10..]));
     }

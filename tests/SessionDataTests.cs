@@ -1,0 +1,90 @@
+using System.Collections.Concurrent;
+using System.Text.Json;
+using NorvoRio.Remote.Client.Clipboard;
+using NorvoRio.Remote.Client.Files;
+using NorvoRio.Remote.Core.Protocol;
+using NorvoRio.Remote.Core.Security;
+using NorvoRio.Remote.Core.Transport;
+using NorvoRio.Remote.Desktop;
+
+namespace NorvoRio.Remote.Tests;
+
+public class SessionDataTests
+{
+    private static async Task<(Desktop.Hosting.DeviceAgent, Core.Viewing.ViewerConnection)> ConnectAsync(params string[] grant)
+    {
+        var agent = await AgentTests.StartAgentAsync(_ => grant);
+        var (tech, _, _) = await Server.SignUpAsync();
+        return (agent, (await tech.ConnectAsync(agent.DeviceId!, SrpAuth.Normalize(agent.TemporaryPassword!), true)).Connection);
+    }
+
+    private static async Task Eventually(Func<bool> done)
+    {
+        for (var i = 0; !done(); i++) { Assert.True(i < 100, "timed out"); await Task.Delay(50); }
+    }
+
+    [Fact]
+    public async Task Clipboard_follows_the_mode_and_the_permission()
+    {
+        var (agent, c) = await ConnectAsync("view", "clipboard");
+        await using var _ = agent;
+        var notices = new List<string>();
+        using var sync = new ClipboardSync(c.Mux, true, () => c.Permissions.Contains("clipboard"), "both", notices.Add);
+        c.OnDataChannel = (ch, type, data) => ch == Channel.Clipboard ? sync.OnMessageAsync(type, data) : Task.CompletedTask;
+        LocalClipboard viewer = LocalClipboard.ForEnd(true), host = LocalClipboard.ForEnd(false);
+        var n = 0;
+        async Task Check(string mode, bool toHost, bool toViewer)
+        {
+            sync.SetMode(mode);
+            await c.SendControl(new ClipboardModeChanged(mode));
+            await Task.Delay(100);
+            var (v, h) = ($"v{++n}", $"h{n}");
+            viewer.Text = v;
+            host.Text = h;
+            await Task.Delay(300);
+            Assert.Equal((toHost, toViewer), (host.Text == v, viewer.Text == h));
+        }
+        await Check("both", true, true);
+        Assert.NotEmpty(notices);
+        await Check("send", true, false);
+        await Check("receive", false, true);
+        await Check("off", false, false);
+        await agent.ActiveSession!.RevokeAsync(["clipboard"], "");
+        await Eventually(() => !c.Permissions.Contains("clipboard"));
+        await Check("both", false, false);
+    }
+
+    [Fact]
+    public async Task Files_land_in_Downloads_without_overwriting_and_a_cancel_leaves_nothing()
+    {
+        var (agent, c) = await ConnectAsync("view", "files");
+        await using var _ = agent;
+        var reports = new ConcurrentQueue<JsonElement>();
+        using var files = new FileTransfers(c.Mux, true, () => c.Permissions.Contains("files"), t => reports.Enqueue(JsonSerializer.SerializeToElement(t)));
+        c.OnDataChannel = (ch, type, data) => ch == Channel.Files ? files.OnMessageAsync(type, data) : Task.CompletedTask;
+        var downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+        var name = $"f{Guid.NewGuid():N}.bin";
+        var src = Path.Combine(Directory.CreateTempSubdirectory().FullName, name);
+        var bytes = new byte[300_000];
+        Random.Shared.NextBytes(bytes);
+        File.WriteAllBytes(src, bytes);
+        bool Has(string state) => reports.Count(r => r.GetProperty("state").GetString() == state) > 0;
+
+        files.SendFiles([src]);
+        files.SendFiles([src]);
+        await Eventually(() => reports.Count(r => r.GetProperty("state").GetString() == "done") == 2);
+        Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(downloads, name)));
+        Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(downloads, Path.GetFileNameWithoutExtension(name) + " (1).bin")));
+
+        File.WriteAllBytes(src, new byte[50_000_000]);
+        reports.Clear();
+        files.SendFiles([src]);
+        await Eventually(() => Has("sending"));
+        files.Cancel(reports.First().GetProperty("id").GetString()!);
+        await Eventually(() => Has("cancelled"));
+        await Task.Delay(300);
+        Assert.False(Has("done"));
+        Assert.Equal(2, Directory.GetFiles(downloads, Path.GetFileNameWithoutExtension(name) + "*").Length);
+        Assert.Empty(Directory.GetFiles(downloads, "*.part"));
+    }
+}
