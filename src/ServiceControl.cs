@@ -38,12 +38,13 @@ public static class ServiceControl
     /// A non-zero exit throws with the child's own text, or a fixed cancel message when it wrote
     /// nothing.
     /// </summary>
-    private static async Task RunOrThrow(params string[] args)
+    internal static async Task<string> RunOrThrow(params string[] args)
     {
         var result = await RunElevatedAsync(args);
         if (result.ExitCode != 0)
             throw new InvalidOperationException(
                 result.Output.Length > 0 ? result.Output : "Veprimi u anulua ose dështoi.");
+        return result.Output;
     }
 
     /// Runs this executable with `<args>` elevated. The parent (running as the

@@ -178,7 +178,7 @@ public sealed class DeviceAgent(AgentOptions options) : IAsyncDisposable
         try
         {
             var relay = RelayLegAsync(t, relayStop.Token);
-            if (await Task.WhenAny(direct.Task, relay) == relay && await relay is { } r) return (r, "relay");
+            if (await Task.WhenAny((Task)direct.Task, relay) == relay && await relay is { } r) return (r, "relay");
             relayStop.Cancel();
             try { return (await direct.Task.WaitAsync(TimeSpan.FromMinutes(1), _stop.Token), "direct"); }
             catch (TimeoutException) { return (null, ""); }
