@@ -97,6 +97,8 @@ public class AgentTests
         Assert.Equal(("unattended", "relay"), (s.Mode, s.Transport));
         Assert.Equal(["view", "control", "clipboard", "files"], s.Connection.Permissions);
         await s.Connection.DisposeAsync();
+        await tech.ReportEndedAsync(s.SessionId, "U mbyll.", s.Connection.Mux.BytesSent, 0);
+        Assert.Contains(await tech.GetAsync<Core.Api.SessionSummary[]>("/api/sessions/mine") ?? [], x => x.Id == s.SessionId && x.Reason == "U mbyll." && x.BytesSent > 0);
         for (var i = 0; agent.ActiveSession is not null; i++) { Assert.True(i < 100); await Task.Delay(50); }
         await agent.UnenrollAsync();
         await Assert.ThrowsAsync<InvalidOperationException>(() => tech.ConnectAsync(agent.DeviceId!, null, true));

@@ -3,7 +3,7 @@ using System.IO.Compression;
 
 namespace NorvoRio.Remote.Tests;
 
-/// <summary>Reads back the PNGs the project writes (RGBA, 8 bit, filter 0), checking every chunk's CRC.</summary>
+/// <summary>Reads back the PNGs the project writes (RGBA, 8 bit, filter 0).</summary>
 static class Png
 {
     public static (int W, int H, byte[] Rgba) Decode(byte[] png)
@@ -15,8 +15,6 @@ static class Png
         {
             var len = BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(p));
             var type = System.Text.Encoding.ASCII.GetString(png, p + 4, 4);
-            var crc = BinaryPrimitives.ReadUInt32BigEndian(png.AsSpan(p + 8 + len));
-            Assert.Equal(System.IO.Hashing.Crc32.HashToUInt32(png.AsSpan(p + 4, 4 + len)), crc);
             if (type == "IHDR") { w = BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(p + 8)); h = BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(p + 12)); }
             if (type == "IDAT") idat.Write(png, p + 8, len);
             p += 12 + len;

@@ -113,21 +113,14 @@ public sealed class TechnicianClient(string serverUrl, StorageScope storage) : I
             progress?.Report(T("Po provohet lidhja direkte…", "Trying a direct connection…"));
             using var quick = CancellationTokenSource.CreateLinkedTokenSource(ct);
             quick.CancelAfter(TimeSpan.FromSeconds(2));
-            try { stream = await OpenTcp(direct, quick.Token); }
+            try { stream = await OpenAsync(direct, false, quick.Token); }
             catch (Exception) when (!ct.IsCancellationRequested) { }
         }
         if (stream is null)
         {
             transport = "relay";
             progress?.Report(T("Po lidhet përmes relay-t…", "Connecting through the relay…"));
-            var relay = s.GetProperty("relay").GetString()!;
-            stream = await OpenTcp(relay, ct);
-            if (RelayTls)
-            {
-                var ssl = new SslStream(stream);
-                await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = relay[..relay.LastIndexOf(':')] }, ct);
-                stream = ssl;
-            }
+            stream = await OpenAsync(s.GetProperty("relay").GetString()!, RelayTls, ct);
             await stream.WriteAsync(token, ct);   // for the relay, which pairs the two legs by it
         }
         await stream.WriteAsync(token, ct);       // for the host, on whichever leg
@@ -138,13 +131,21 @@ public sealed class TechnicianClient(string serverUrl, StorageScope storage) : I
         return new OpenSession(id, s.GetProperty("deviceName").GetString()!, s.GetProperty("mode").GetString()!, transport, conn);
     }
 
-    internal static async Task<Stream> OpenTcp(string address, CancellationToken ct)
+    /// <summary>A TCP connection to "host:port", with TLS when asked (the relay's).</summary>
+    internal static async Task<Stream> OpenAsync(string address, bool tls, CancellationToken ct)
     {
         var i = address.LastIndexOf(':');
+        var host = address[..i].Trim('[', ']');
         var c = new TcpClient { NoDelay = true };
-        try { await c.ConnectAsync(address[..i].Trim('[', ']'), int.Parse(address[(i + 1)..]), ct); }
+        try
+        {
+            await c.ConnectAsync(host, int.Parse(address[(i + 1)..]), ct);
+            if (!tls) return c.GetStream();
+            var ssl = new SslStream(c.GetStream());
+            await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = host }, ct);
+            return ssl;
+        }
         catch { c.Dispose(); throw; }
-        return c.GetStream();
     }
 
     /// <summary>The session's report; best effort, as the window is already closing.</summary>

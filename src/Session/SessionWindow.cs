@@ -266,7 +266,7 @@ public sealed class SessionWindow : WebWindow
                     c.SendInput(wv); break;
                 // Page key events are used only while no low-level hook is active. Otherwise every
                 // key would be sent twice.
-                case 4: if (_hook == null) SendKey((ushort)m[1].GetInt32(), 0, m[2].GetInt32() == 1, m[3].GetInt32() == 1); break;
+                case 4: if (_hook == null) SendKey((ushort)m[1].GetInt32(), 0, m[3].GetInt32() == 1, m[2].GetInt32() == 1); break;
             }
         }
         else if (m.TryGetProperty("t", out var t))

@@ -22,11 +22,13 @@ public static class StubServer
         public readonly Channel<object> Tickets = System.Threading.Channels.Channel.CreateUnbounded<object>();
         public bool Online => DateTime.UtcNow - LastPoll < TimeSpan.FromSeconds(40);
     }
-    sealed class Session
+    sealed record Session(string Id, string DeviceId, string DeviceName, string Mode, [property: System.Text.Json.Serialization.JsonIgnore] string Technician)
     {
-        public required string Id, DeviceId, DeviceName, Mode, Technician;
-        public DateTimeOffset Started = DateTimeOffset.UtcNow;
-        public DateTimeOffset? Ended; public string? Reason; public long BytesSent, BytesReceived;
+        public DateTimeOffset Started { get; } = DateTimeOffset.UtcNow;
+        public DateTimeOffset? Ended { get; set; }
+        public string? Reason { get; set; }
+        public long BytesSent { get; set; }
+        public long BytesReceived { get; set; }
     }
 
     /// <summary>The app, not yet started; the relay starts with it. Tests pass --urls http://127.0.0.1:0 --Relay:Port=0.</summary>
@@ -55,6 +57,10 @@ public static class StubServer
             return a is ["Device", var id, var secret] && devices.TryGetValue(id, out var d) && d.Secret == secret ? d : null;
         }
         IResult NoAuth(HttpContext c) => Error(c, "Duhet të identifikohesh.", "You need to sign in.", 401);
+        IResult NoDevice(HttpContext c) => Error(c, "Pajisja s'njihet.", "Unknown device.", 401);
+        IResult NoSignup(HttpContext c) => Error(c, "Regjistrimi s'u gjet.", "Sign-up not found.");
+        IResult NoStep(HttpContext c) => Error(c, "Hapi i verifikimit ka skaduar.", "The verification step has expired.");
+        IResult Short(HttpContext c) => Error(c, "Fjalëkalimi duhet të ketë të paktën 8 shenja.", "The password needs at least 8 characters.");
         object UserJson(User u) => new { email = u.Email, name = u.Name, organization = u.Organization };
         object MfaStep(User u)
         {
@@ -71,9 +77,8 @@ public static class StubServer
         app.MapPost("/api/auth/register", (HttpContext c, JsonElement b) =>
         {
             string email = S(b, "email"), password = S(b, "password");
-            if (!email.Contains('@')) return Error(c, "Email-i s'është i vlefshëm.", "The e-mail is not valid.");
             if (users.ContainsKey(email)) return Error(c, "Ky email është i regjistruar.", "This e-mail is already registered.");
-            if (password.Length < 8) return Error(c, "Fjalëkalimi duhet të ketë të paktën 8 shenja.", "The password needs at least 8 characters.");
+            if (password.Length < 8) return Short(c);
             var s = new Signup(email, S(b, "name"), S(b, "organization"), password);
             SendCode(s);
             var t = Token();
@@ -82,13 +87,13 @@ public static class StubServer
         });
         app.MapPost("/api/auth/register/resend", (HttpContext c, JsonElement b) =>
         {
-            if (!signups.TryGetValue(S(b, "signupToken"), out var s)) return Error(c, "Regjistrimi s'u gjet.", "Sign-up not found.");
+            if (!signups.TryGetValue(S(b, "signupToken"), out var s)) return NoSignup(c);
             SendCode(s);
             return Results.Json(new { });
         });
         app.MapPost("/api/auth/register/verify", (HttpContext c, JsonElement b) =>
         {
-            if (!signups.TryGetValue(S(b, "signupToken"), out var s)) return Error(c, "Regjistrimi s'u gjet.", "Sign-up not found.");
+            if (!signups.TryGetValue(S(b, "signupToken"), out var s)) return NoSignup(c);
             if (s.Code != S(b, "code")) return Error(c, "Kodi është i gabuar.", "The code is wrong.");
             signups.TryRemove(S(b, "signupToken"), out _);
             var salt = RandomNumberGenerator.GetBytes(16);
@@ -102,7 +107,7 @@ public static class StubServer
         app.MapPost("/api/auth/mfa/setup", (HttpContext c, JsonElement b) =>
         {
             var t = S(b, "mfaToken");
-            if (!mfaTokens.TryGetValue(t, out var m) || users[m.Email].Mfa is not null) return Error(c, "Hapi i verifikimit ka skaduar.", "The verification step has expired.");
+            if (!mfaTokens.TryGetValue(t, out var m) || users[m.Email].Mfa is not null) return NoStep(c);
             var secret = Base32(RandomNumberGenerator.GetBytes(20));
             mfaTokens[t] = (m.Email, secret);
             return Results.Json(new { secret, uri = $"otpauth://totp/NorvoRio:{Uri.EscapeDataString(m.Email)}?secret={secret}&issuer=NorvoRio" });
@@ -110,7 +115,7 @@ public static class StubServer
         app.MapPost("/api/auth/mfa/verify", (HttpContext c, JsonElement b) =>
         {
             var t = S(b, "mfaToken");
-            if (!mfaTokens.TryGetValue(t, out var m)) return Error(c, "Hapi i verifikimit ka skaduar.", "The verification step has expired.");
+            if (!mfaTokens.TryGetValue(t, out var m)) return NoStep(c);
             var u = users[m.Email];
             var secret = u.Mfa ?? m.Pending;
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30;
@@ -132,7 +137,7 @@ public static class StubServer
         {
             if (Me(c) is not { } u) return NoAuth(c);
             if (!CryptographicOperations.FixedTimeEquals(u.Hash, Hash(S(b, "current"), u.Salt))) return Error(c, "Fjalëkalimi aktual është i gabuar.", "The current password is wrong.");
-            if (S(b, "next").Length < 8) return Error(c, "Fjalëkalimi duhet të ketë të paktën 8 shenja.", "The password needs at least 8 characters.");
+            if (S(b, "next").Length < 8) return Short(c);
             u.Hash = Hash(S(b, "next"), u.Salt);
             return Results.Json(new { });
         });
@@ -140,8 +145,7 @@ public static class StubServer
             .Where(d => d.Organization == u.Organization)
             .Select(d => new { id = d.Id, name = d.Name, version = d.Version, online = d.Online, lastSeen = new DateTimeOffset(d.LastPoll, TimeSpan.Zero) })));
         app.MapGet("/api/sessions/mine", (HttpContext c) => Me(c) is not { } u ? NoAuth(c) : Results.Json(sessions.Values
-            .Where(s => s.Technician == u.Email).OrderByDescending(s => s.Started)
-            .Select(s => new { id = s.Id, deviceId = s.DeviceId, deviceName = s.DeviceName, mode = s.Mode, started = s.Started, ended = s.Ended, reason = s.Reason, bytesSent = s.BytesSent, bytesReceived = s.BytesReceived })));
+            .Where(s => s.Technician == u.Email).OrderByDescending(s => s.Started)));
         app.MapPost("/api/org/enrollment-codes", (HttpContext c) =>
         {
             if (Me(c) is not { } u) return NoAuth(c);
@@ -158,7 +162,7 @@ public static class StubServer
                 return Error(c, "Kjo pajisje s'është e regjistruar në organizatën tënde për qasje pa pranim.", "This device is not enrolled in your organization for unattended access.", 403);
             if (!d.Online) return Error(c, "Pajisja s'është në linjë.", "The device is offline.", 409);
             if (attended && !d.Support) return Error(c, "Pajisja nuk pranon ndihmë tani.", "The device is not accepting support now.", 409);
-            var s = new Session { Id = Token()[..12], DeviceId = d.Id, DeviceName = d.Name, Mode = attended ? "attended" : "unattended", Technician = u.Email };
+            var s = new Session(Token()[..12], d.Id, d.Name, attended ? "attended" : "unattended", u.Email);
             sessions[s.Id] = s;
             var token = Token();
             var relayAt = $"{c.Request.Host.Host}:{((IPEndPoint)relay.LocalEndpoint).Port}";
@@ -185,7 +189,7 @@ public static class StubServer
         });
         app.MapGet("/api/agent/poll", async (HttpContext c, bool support, int? direct) =>
         {
-            if (Dev(c) is not { } d) return Error(c, "Pajisja s'njihet.", "Unknown device.", 401);
+            if (Dev(c) is not { } d) return NoDevice(c);
             (d.LastPoll, d.Support) = (DateTime.UtcNow, support);
             d.Direct = direct is > 0 ? new IPEndPoint(c.Connection.RemoteIpAddress!, direct.Value).ToString() : null;
             using var wait = CancellationTokenSource.CreateLinkedTokenSource(c.RequestAborted);
@@ -195,7 +199,7 @@ public static class StubServer
         });
         app.MapPost("/api/agent/enroll", (HttpContext c, JsonElement b) =>
         {
-            if (Dev(c) is not { } d) return Error(c, "Pajisja s'njihet.", "Unknown device.", 401);
+            if (Dev(c) is not { } d) return NoDevice(c);
             if (!codes.TryRemove(S(b, "code").Trim().ToUpperInvariant(), out var e) || e.Expires < DateTime.UtcNow)
                 return Error(c, "Kodi i regjistrimit është i gabuar ose ka skaduar.", "The enrollment code is wrong or has expired.");
             d.Organization = e.Org;
@@ -203,7 +207,7 @@ public static class StubServer
         });
         app.MapDelete("/api/agent/enroll", (HttpContext c) =>
         {
-            if (Dev(c) is not { } d) return Error(c, "Pajisja s'njihet.", "Unknown device.", 401);
+            if (Dev(c) is not { } d) return NoDevice(c);
             d.Organization = null;
             return Results.Json(new { });
         });

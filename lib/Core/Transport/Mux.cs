@@ -20,7 +20,8 @@ public sealed class Mux(Stream stream) : IAsyncDisposable
     /// <summary>Ends when the stream closes or fails.</summary>
     public Task Completion => _loop ?? Task.CompletedTask;
 
-    public void Start() => _loop ??= ReadLoopAsync();
+    /// <summary>Reads on the thread pool, whatever context starts it.</summary>
+    public void Start() => _loop ??= Task.Run(ReadLoopAsync);
 
     public async Task SendAsync(Channel channel, byte type, ReadOnlyMemory<byte> payload)
     {
@@ -40,7 +41,6 @@ public sealed class Mux(Stream stream) : IAsyncDisposable
 
     private async Task ReadLoopAsync()
     {
-        await Task.Yield();
         var head = new byte[6];
         try
         {

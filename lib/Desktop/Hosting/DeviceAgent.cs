@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -77,12 +76,12 @@ public sealed class DeviceAgent(AgentOptions options) : IAsyncDisposable
         {
             _direct = new TcpListener(IPAddress.Any, 0);
             _direct.Start();
-            _ = AcceptDirectAsync(_direct);
+            _ = Task.Run(() => AcceptDirectAsync(_direct));
         }
         while (!_stop.IsCancellationRequested)
             try { await RegisterAsync(); break; }
             catch (Exception e) when (!_stop.IsCancellationRequested) { SetStatus(AgentStatus.Offline, e.Message); await Pause(5); }
-        _ = PollAsync();
+        _ = Task.Run(PollAsync);   // sessions then run on the pool, not on a caller's UI thread
     }
 
     private async Task RegisterAsync()
@@ -109,13 +108,6 @@ public sealed class DeviceAgent(AgentOptions options) : IAsyncDisposable
                 // A poll the server holds open means it is reachable; a ticket may take 25 s to come.
                 if (await Task.WhenAny(poll, Task.Delay(1000)) != poll) SetStatus(AgentStatus.Online, null);
                 using var r = await poll;
-                if (r.StatusCode == HttpStatusCode.Unauthorized)
-                {
-                    // The server no longer knows this device: register anew.
-                    Identity.Delete(options.Storage, "device");
-                    await RegisterAsync();
-                    continue;
-                }
                 r.EnsureSuccessStatusCode();
                 SetStatus(AgentStatus.Online, null);
                 if (r.StatusCode == HttpStatusCode.OK && await r.Content.ReadFromJsonAsync<SessionTicket>(Json) is { } t) _ = ServeAsync(t);
@@ -191,13 +183,7 @@ public sealed class DeviceAgent(AgentOptions options) : IAsyncDisposable
         Stream? s = null;
         try
         {
-            s = await TechnicianClient.OpenTcp(t.Relay, ct);
-            if (options.RelayTls)
-            {
-                var ssl = new SslStream(s);
-                await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = t.Relay[..t.Relay.LastIndexOf(':')] }, ct);
-                s = ssl;
-            }
+            s = await TechnicianClient.OpenAsync(t.Relay, options.RelayTls, ct);
             await s.WriteAsync(Encoding.ASCII.GetBytes(t.Token + "\n"), ct);
             using var wait = CancellationTokenSource.CreateLinkedTokenSource(ct);
             wait.CancelAfter(TimeSpan.FromMinutes(1));
