@@ -16,7 +16,7 @@ public class AgentTests
         var agent = new DeviceAgent(new AgentOptions { ServerUrl = await Server.Url, Storage = Server.Scope(), RelayTls = false, AllowDirect = true, SupportEnabled = support });
         agent.PromptUser = (t, _) => Task.FromResult(prompt is null ? throw new InvalidOperationException("prompt") : prompt(t.Permissions));
         await agent.StartAsync();
-        for (var i = 0; agent.Status != AgentStatus.Online; i++) { Assert.True(i < 100); await Task.Delay(50); }
+        await Server.Eventually(() => agent.Status == AgentStatus.Online);
         return agent;
     }
 
@@ -71,7 +71,7 @@ public class AgentTests
         ControlMessage? last = null;
         while (controls.Reader.TryRead(out var m)) last = m;
         Assert.Equal(new SessionEnd("Klienti e ndërpreu sesionin."), last);
-        Assert.Null(agent.ActiveSession);
+        await Server.Eventually(() => agent.ActiveSession is null);
     }
 
     [Fact]
@@ -99,7 +99,7 @@ public class AgentTests
         await s.Connection.DisposeAsync();
         await tech.ReportEndedAsync(s.SessionId, "U mbyll.", s.Connection.Mux.BytesSent, 0);
         Assert.Contains(await tech.GetAsync<Core.Api.SessionSummary[]>("/api/sessions/mine") ?? [], x => x.Id == s.SessionId && x.Reason == "U mbyll." && x.BytesSent > 0);
-        for (var i = 0; agent.ActiveSession is not null; i++) { Assert.True(i < 100); await Task.Delay(50); }
+        await Server.Eventually(() => agent.ActiveSession is null);
         await agent.UnenrollAsync();
         await Assert.ThrowsAsync<InvalidOperationException>(() => tech.ConnectAsync(agent.DeviceId!, null, true));
     }

@@ -40,6 +40,11 @@ static class Server
         return (tech, email, secret);
     }
 
+    public static async Task Eventually(Func<bool> done)
+    {
+        for (var i = 0; !done(); i++) { Assert.True(i < 100, "timed out"); await Task.Delay(50); }
+    }
+
     /// <summary>RFC 6238 code for now, as an authenticator app makes it.</summary>
     public static string Totp(string base32)
     {

@@ -18,11 +18,6 @@ public class SessionDataTests
         return (agent, (await tech.ConnectAsync(agent.DeviceId!, SrpAuth.Normalize(agent.TemporaryPassword!), true)).Connection);
     }
 
-    private static async Task Eventually(Func<bool> done)
-    {
-        for (var i = 0; !done(); i++) { Assert.True(i < 100, "timed out"); await Task.Delay(50); }
-    }
-
     [Fact]
     public async Task Clipboard_follows_the_mode_and_the_permission()
     {
@@ -38,11 +33,12 @@ public class SessionDataTests
             sync.SetMode(mode);
             await c.SendControl(new ClipboardModeChanged(mode));
             await Task.Delay(100);
-            var (v, h) = ($"v{++n}", $"h{n}");
-            viewer.Text = v;
-            host.Text = h;
+            viewer.Text = $"v{++n}";
             await Task.Delay(300);
-            Assert.Equal((toHost, toViewer), (host.Text == v, viewer.Text == h));
+            Assert.Equal(toHost, host.Text == viewer.Text);
+            host.Text = $"h{n}";
+            await Task.Delay(300);
+            Assert.Equal(toViewer, viewer.Text == host.Text);
         }
         await Check("both", true, true);
         Assert.NotEmpty(notices);
@@ -50,7 +46,7 @@ public class SessionDataTests
         await Check("receive", false, true);
         await Check("off", false, false);
         await agent.ActiveSession!.RevokeAsync(["clipboard"], "");
-        await Eventually(() => !c.Permissions.Contains("clipboard"));
+        await Server.Eventually(() => !c.Permissions.Contains("clipboard"));
         await Check("both", false, false);
     }
 
@@ -72,16 +68,16 @@ public class SessionDataTests
 
         files.SendFiles([src]);
         files.SendFiles([src]);
-        await Eventually(() => reports.Count(r => r.GetProperty("state").GetString() == "done") == 2);
+        await Server.Eventually(() => reports.Count(r => r.GetProperty("state").GetString() == "done") == 2);
         Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(downloads, name)));
         Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(downloads, Path.GetFileNameWithoutExtension(name) + " (1).bin")));
 
         File.WriteAllBytes(src, new byte[50_000_000]);
         reports.Clear();
         files.SendFiles([src]);
-        await Eventually(() => Has("sending"));
+        await Server.Eventually(() => Has("sending"));
         files.Cancel(reports.First().GetProperty("id").GetString()!);
-        await Eventually(() => Has("cancelled"));
+        await Server.Eventually(() => Has("cancelled"));
         await Task.Delay(300);
         Assert.False(Has("done"));
         Assert.Equal(2, Directory.GetFiles(downloads, Path.GetFileNameWithoutExtension(name) + "*").Length);
