@@ -23,5 +23,8 @@ public static class Identity
         System.IO.File.WriteAllText(File(scope, name), value);
     }
 
-    public static void Delete(StorageScope scope, string name) => System.IO.File.Delete(File(scope, name));
+    public static void Delete(StorageScope scope, string name)
+    {
+        if (System.IO.File.Exists(File(scope, name))) System.IO.File.Delete(File(scope, name));   // the folder may not exist
+    }
 }
