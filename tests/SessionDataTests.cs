@@ -56,7 +56,14 @@ public class SessionDataTests
         var (agent, c) = await ConnectAsync("view", "files");
         await using var _ = agent;
         var reports = new ConcurrentQueue<JsonElement>();
-        using var files = new FileTransfers(c.Mux, true, () => c.Permissions.Contains("files"), t => reports.Enqueue(JsonSerializer.SerializeToElement(t)));
+        var cancelAtOnce = false;
+        FileTransfers? files = null;
+        files = new FileTransfers(c.Mux, true, () => c.Permissions.Contains("files"), t =>
+        {
+            var r = JsonSerializer.SerializeToElement(t);
+            reports.Enqueue(r);
+            if (cancelAtOnce && r.GetProperty("state").GetString() == "sending") files!.Cancel(r.GetProperty("id").GetString()!);
+        });
         c.OnDataChannel = (ch, type, data) => ch == Channel.Files ? files.OnMessageAsync(type, data) : Task.CompletedTask;
         var downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
         var name = $"f{Guid.NewGuid():N}.bin";
@@ -68,15 +75,15 @@ public class SessionDataTests
 
         files.SendFiles([src]);
         files.SendFiles([src]);
-        await Server.Eventually(() => reports.Count(r => r.GetProperty("state").GetString() == "done") == 2);
-        Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(downloads, name)));
-        Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(downloads, Path.GetFileNameWithoutExtension(name) + " (1).bin")));
+        string first = Path.Combine(downloads, name), second = Path.Combine(downloads, Path.GetFileNameWithoutExtension(name) + " (1).bin");
+        await Server.Eventually(() => File.Exists(first) && File.Exists(second) && reports.Count(r => r.GetProperty("state").GetString() == "done") == 2);
+        Assert.Equal(bytes, File.ReadAllBytes(first));
+        Assert.Equal(bytes, File.ReadAllBytes(second));
 
         File.WriteAllBytes(src, new byte[50_000_000]);
         reports.Clear();
+        cancelAtOnce = true;
         files.SendFiles([src]);
-        await Server.Eventually(() => Has("sending"));
-        files.Cancel(reports.First().GetProperty("id").GetString()!);
         await Server.Eventually(() => Has("cancelled"));
         await Task.Delay(300);
         Assert.False(Has("done"));
