@@ -32,13 +32,15 @@ public class SessionDataTests
         {
             sync.SetMode(mode);
             await c.SendControl(new ClipboardModeChanged(mode));
-            await Task.Delay(100);
             viewer.Text = $"v{++n}";
-            await Task.Delay(300);
-            Assert.Equal(toHost, host.Text == viewer.Text);
+            await Arrives(toHost);
             host.Text = $"h{n}";
-            await Task.Delay(300);
-            Assert.Equal(toViewer, viewer.Text == host.Text);
+            await Arrives(toViewer);
+        }
+        async Task Arrives(bool expected)
+        {
+            if (expected) await Server.Eventually(() => host.Text == viewer.Text);
+            else { await Task.Delay(300); Assert.NotEqual(host.Text, viewer.Text); }
         }
         await Check("both", true, true);
         Assert.NotEmpty(notices);
