@@ -86,9 +86,12 @@ public sealed class ServiceClient : IDisposable
         finally { Write(new { t = "promptResult", id, granted }); }
     }
 
-    private void Write(object message)
+    private void Write(object message) => Send(_out, message);
+
+    /// <summary>One message, one line: the pipe's format for both ends.</summary>
+    internal static void Send(StreamWriter w, object message)
     {
-        try { lock (_out) _out.WriteLine(JsonSerializer.Serialize(message, WebHost.Json)); }
+        try { lock (w) w.WriteLine(JsonSerializer.Serialize(message, WebHost.Json)); }
         catch (IOException) { }
     }
 

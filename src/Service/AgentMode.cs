@@ -25,7 +25,7 @@ public static class AgentMode
             AllowDirect = settings.AllowDirect, SupportEnabled = true, AppVersion = "0.2.9"
         });
         agent.Log = Log.Write;
-        agent.Changed += () => { lock (Apps) foreach (var w in Apps) Send(w, State(agent)); };
+        agent.Changed += () => { lock (Apps) foreach (var w in Apps) ServiceClient.Send(w, State(agent)); };
         // The consent prompt goes to the app that connected last; with none there is nobody to ask.
         agent.PromptUser = async (ticket, ct) =>
         {
@@ -35,7 +35,7 @@ public static class AgentMode
             var id = Interlocked.Increment(ref _nextPrompt);
             var answer = Prompts[id] = new TaskCompletionSource<string[]?>(TaskCreationOptions.RunContinuationsAsynchronously);
             using var reg = ct.Register(() => answer.TrySetResult(null));
-            Send(app, new { t = "prompt", id, ticket });
+            ServiceClient.Send(app, new { t = "prompt", id, ticket });
             try { return await answer.Task; }
             finally { Prompts.TryRemove(id, out _); }
         };
@@ -62,17 +62,11 @@ public static class AgentMode
             a.ActiveTransport ?? "", a.ActiveSession?.Granted.ToArray() ?? []) : null,
     };
 
-    private static void Send(StreamWriter w, object message)
-    {
-        try { lock (w) w.WriteLine(JsonSerializer.Serialize(message, WebHost.Json)); }
-        catch (IOException) { }
-    }
-
     private static async Task ServeAsync(DeviceAgent agent, NamedPipeServerStream pipe)
     {
         var w = new StreamWriter(pipe) { AutoFlush = true };
         lock (Apps) Apps.Add(w);
-        Send(w, State(agent));
+        ServiceClient.Send(w, State(agent));
         try
         {
             using var r = new StreamReader(pipe);
@@ -89,9 +83,9 @@ public static class AgentMode
                 try
                 {
                     var arg = m.TryGetProperty("arg", out var a) && a.ValueKind == JsonValueKind.String ? a.GetString() : null;
-                    Send(w, new { t = "reply", id, ok = true, data = await CommandAsync(agent, m.GetProperty("cmd").GetString(), arg) });
+                    ServiceClient.Send(w, new { t = "reply", id, ok = true, data = await CommandAsync(agent, m.GetProperty("cmd").GetString(), arg) });
                 }
-                catch (Exception e) { Send(w, new { t = "reply", id, ok = false, error = e.Message }); }
+                catch (Exception e) { ServiceClient.Send(w, new { t = "reply", id, ok = false, error = e.Message }); }
             }
         }
         catch (IOException) { }
