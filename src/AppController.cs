@@ -129,12 +129,12 @@ public sealed class AppController : IAsyncDisposable
             // Only one prompt is shown at a time; closing an older one resolves its task as a
             // refusal through its Closed handler.
             _prompt?.Close();
-            _prompt = new PromptWindow(ticket, tcs);
+            var prompt = _prompt = new PromptWindow(ticket, tcs);
             _prompt.Show();
             _prompt.Activate(); // the window is Topmost, so it isn't buried behind whatever the customer was doing
-            // If the requester cancels, the pending decision becomes a refusal and the window goes
-            // away.
-            ct.Register(() => Ui(() => { tcs.TrySetResult(null); _prompt?.Close(); }));
+            // If the requester cancels, the pending decision becomes a refusal and this request's
+            // window goes away, not a newer prompt that replaced it.
+            ct.Register(() => Ui(() => { tcs.TrySetResult(null); prompt.Close(); }));
         });
         return tcs.Task;
     }
@@ -266,8 +266,8 @@ public sealed class AppController : IAsyncDisposable
                 if (_service is { } isvc) { try { await isvc.UnenrollAsync(); } catch { } isvc.Dispose(); _service = null; }
                 await ServiceControl.UninstallAsync();
                 // With the service gone, the device falls back to the attended agent and its
-                // consent prompt.
-                StartAttendedAgent();
+                // consent prompt; one that already runs (the service wasn't reachable) stays.
+                if (_agent is null) StartAttendedAgent();
                 PushState();
                 return "Shërbimi u çinstalua dhe kredencialet lokale u fshinë.";
 
