@@ -19,12 +19,12 @@ using NorvoRio.Remote.Core.Viewing;
 namespace NorvoRio.Remote.App.Session;
 
 /// <summary>
-/// The session window. The video is the core's ready-made viewer
-/// (staging/viewer/) in the same WebView2 — this class owns the decoded-frame
+/// The session window. The video is drawn by the page (ui/, #/session)
+/// in the same WebView2 — this class owns the decoded-frame
 /// pump, input, and the technician/file/clipboard controls.
 ///
 /// If the connection drops (VPN handover, relay restart) the window stays up
-/// and reconnects itself with the same consent (§05a.03: the code is single-
+/// and reconnects itself with the same consent (the code is single-
 /// use, the window authenticates); only if that fails does it end.
 /// </summary>
 public sealed class SessionWindow : WebWindow
@@ -36,9 +36,9 @@ public sealed class SessionWindow : WebWindow
     private readonly Func<bool> _forceRelay;
     private readonly string? _password;
     private TechnicianClient.OpenSession _s;
-    /// <summary>6 reference-counted shared buffers (item 17): decode writes a
+    /// <summary>6 reference-counted shared buffers: decode writes a
     /// free one; the viewer posts "freed" so it can be reused. A hundred
-    /// per-frame allocations would cost the f578cd7 CoTaskMem crash again.</summary>
+    /// per-frame allocations would bring back the CoTaskMem crash.</summary>
     private readonly CoreWebView2SharedBuffer?[] _buffers = new CoreWebView2SharedBuffer?[Slots];
     private readonly bool[] _busy = new bool[Slots];
     private readonly IntPtr[] _ptr = new IntPtr[Slots];
@@ -461,8 +461,8 @@ public sealed class SessionWindow : WebWindow
                 Close();
                 break;
             case "session.close":
-                // No consent to end the session — just close the window
-                // (item 13). The host keeps a notice for the local person
+                // No consent to end the session — just close the window.
+                // The host keeps a notice for the local person
                 // ("the remote operator closed the connection").
                 Close();
                 break;
@@ -490,7 +490,7 @@ public sealed class SessionWindow : WebWindow
             // border and cover the taskbar.
             WindowState = WindowState.Normal;
             WindowState = WindowState.Maximized;
-            Topmost = true;                              // item 17: fullscreen means above everything
+            Topmost = true;                              // fullscreen means above everything
         }
         else
         {
