@@ -6,7 +6,7 @@ using Microsoft.Web.WebView2.Wpf;
 
 namespace NorvoRio.Remote.App.Web;
 
-/// Hosts a WebView2 whose content is the React UI bundled as embedded resources
+/// Hosts a WebView2 whose content is the UI bundled as embedded resources
 /// (`ui\...`), served at https://app.norvorio-remote.local/ through a web resource
 /// request filter, with navigation to anything else cancelled.
 public sealed class WebHost
@@ -41,7 +41,7 @@ public sealed class WebHost
     public Action<JsonElement>? OnRawMessage { get; set; }
 
     /// The shared WebView2 environment, once created.
-    public static CoreWebView2Environment? Environment_ => _env;
+    public static CoreWebView2Environment? SharedEnvironment => _env;
 
     private static async Task<CoreWebView2Environment> Env()
     {
